@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class MessageIndicatorController : MonoBehaviour
+{
+    public void Remove ()
+    {
+        Destroy(gameObject);
+    }
+}

@@ -1,0 +1,4 @@
+public class WebGLCopyAndPasteAPI
+{
+    public WebGLCopyAndPasteAPI(){}
+}
