@@ -20,13 +20,15 @@ public class ChatEntry{
 	public ChatEntry() {
 	}
 
-    public ChatEntry(string message, User user, int room, MessageClass messageType = MessageClass.Public, string toUserID = "") {
+    public ChatEntry(string message, User user, int room = 0, MessageClass messageClass = MessageClass.Public, string toUserID = "") {
         this.message = message;
         this.user = user;
         this.room = room;
-        this.messageType = messageType;
+        this.messageType = messageClass;
         this.toUserID = toUserID;
     }
     
 
 }
+
+public enum MessageClass { Public, Private, ModOnly }

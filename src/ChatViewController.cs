@@ -41,7 +41,7 @@ public class ChatViewController : MonoBehaviour{
 			text.text = "<b>"+ room + chat.user.username + privateMessage + ":</b> " + chat.message;
 			
 		}
-		if (c.user.userType == UserClass.Moderator){
+		if (c.user.userType == UserType.Moderator){
 			background.color = modColor;
 		}
 		else{

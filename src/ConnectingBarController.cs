@@ -96,6 +96,8 @@ public class ConnectingBarController : MonoBehaviour
 	}
 
 	void Reconnect() {
+		NetworkManager.singleton.networkAddress = NetworkSettings.instance.ip;
+		NetworkManager.singleton.StartClient();
 	}
 
 	void UpdateStatusText() {

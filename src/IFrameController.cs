@@ -162,3 +162,5 @@ public class IFrameController : MonoBehaviour
         hyperChatTransform.sizeDelta = new Vector2(1720 - sizes[s.mode], hyperChatTransform.sizeDelta.y);
     }
 }
+
+public enum IFrameMode { Closed, Narrow, Wide }

@@ -7,7 +7,7 @@ using OpenAI.GPT3.Managers;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using UnityEngine.Events;
-using static ChatGPTController;
+using static ChatGPTInterface;
 
 public class Messager : MonoBehaviour
 {

@@ -19,3 +19,5 @@ public class NetworkSettings : MonoBehaviour
         }
     }
 }
+
+public enum NetworkContext { Local, Prod, Demo }

@@ -204,6 +204,8 @@ public class NewNetworkManager : NetworkManager
 
     void RegisterHandlers ()
     {
+        NetworkServer.RegisterHandler<Messager.UserLoginMessage>((conn, msg) => gameState.SetUser(conn.connectionId, msg.user));
+        NetworkServer.RegisterHandler<Messager.ChatEntryMessage>((conn, msg) => gameState.AddChatEntry(msg.chatEntry));
         Debug.Log("Registered Message Handlers on Server");
     }
 

@@ -92,3 +92,5 @@ public class Room
         return timeToMessageUpdate;
     }
 }
+
+public enum RoomType { Global, ModView, ThinkTank, Waiting }

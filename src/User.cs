@@ -62,3 +62,5 @@ public class User
         return Color.black;
     }
 }
+
+public enum UserType { Standard, Moderator, System, Spectator }
