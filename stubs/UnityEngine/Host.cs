@@ -315,7 +315,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized || f.IsDefined(typeof(CompilerGeneratedAttribute))) { continue; }
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || f.IsDefined(typeof(CompilerGeneratedAttribute))) { continue; }
                     if (!f.IsPublic && !f.IsDefined(typeof(SerializeField))) { continue; }
                     if (IsSerializable(f.FieldType)) { yield return f; }
                 }
@@ -327,7 +327,7 @@ namespace UnityEngine
             if (t.IsArray) { return t.GetArrayRank() == 1 && IsSerializable(t.GetElementType()); }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) { return IsSerializable(t.GetGenericArguments()[0]); }
             return t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
-                || (t.IsClass && !t.IsAbstract && t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && !typeof(IEnumerable).IsAssignableFrom(t));
+                || (t.IsClass && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !typeof(IEnumerable).IsAssignableFrom(t));
         }
 
         static bool IsPlainSerializableClass(Type t) => t.IsClass && !typeof(Object).IsAssignableFrom(t) && t != typeof(string) && !t.IsArray && !typeof(IList).IsAssignableFrom(t);
