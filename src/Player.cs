@@ -588,7 +588,7 @@ public class Player : NetworkBehaviour
             
             string message = recipientUsername.Substring(recipientUsername.IndexOf(' ')).Trim();
             
-            GameStateInterface.instance.TrySendDirectMessage(user,recipientSplit, message );
+            GameStateInterface.instance.TrySendDirectMessage(u,recipientSplit, message );
         }
         catch
         {

@@ -49,7 +49,7 @@ public class RoomVisualizationController : MonoBehaviour
 
         if (Random.Range(0f, 1f) < propagateProb) {
             // Both ends are drawn independently, so a message can start and end at the same room.
-            PropagateMessage(Random.Range(0, roomObjects.Count), Random.Range(0, roomObjects.Count));
+            PropagateMessage(roomObjects[Random.Range(0, roomObjects.Count)].r.id, roomObjects[Random.Range(0, roomObjects.Count)].r.id);
         }
     }
 
