@@ -67,6 +67,7 @@ public class LCAController : NetworkBehaviour
     void Update()
     {
         TickLCA();
+        UpdateTiles();
 
         if (Mathf.FloorToInt(Time.fixedTime * 4) > lastCheckIn)
         {
@@ -85,6 +86,25 @@ public class LCAController : NetworkBehaviour
         for (int i = 0; i < temp.Count; i++)
         {
             answerList[i] = temp[i];
+        }
+    }
+
+    void UpdateTiles()
+    {
+        foreach (AnswerTileController tile in answers.Where(o => !answerList.Contains(o.answer)).ToList())
+        {
+            answers.Remove(tile);
+            Destroy(tile.gameObject);
+        }
+        foreach (LCAAnswer a in answerList.Where(o => answers.Find(t => t.answer == o) == null).ToList())
+        {
+            AnswerTileController tile = Instantiate(answerTilePrefab, answerContainer);
+            tile.Init(a, this);
+            answers.Add(tile);
+        }
+        foreach (AnswerTileController tile in answers)
+        {
+            tile.SetSupport(tile.answer.cumulativeSupport, tile.answer.incrementalSupport);
         }
     }
 
@@ -142,6 +162,10 @@ public class LCAController : NetworkBehaviour
             }
         }
         answerTile.ToggleSelected(!answerTile.selected);
+        if (answerTile.selected)
+        {
+            CmdUpdateAnswerChosen(HyperChatController.instance.localPlayer.connectionID, answerTile.answer);
+        }
     }
 
     public void AddAnswer ()
