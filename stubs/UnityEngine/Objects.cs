@@ -44,7 +44,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Host.Destroy(obj);
         public static void DontDestroyOnLoad(Object target) { }
-        public static T[] FindObjectsOfType<T>() where T : Object => Host.SceneComponents().OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => Host.SceneComponents().Where(c => c.gameObject.activeInHierarchy).OfType<T>().ToArray();
     }
 
     public sealed class GameObject : Object
