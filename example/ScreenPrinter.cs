@@ -35,5 +35,5 @@ public class ScreenPrinter
         }
     }
 
-    static string Plain(string richText) => Regex.Replace(richText, "<[^>]+>", "");
+    public static string Plain(string richText) => Regex.Replace(richText, "<[^>]+>", "");
 }

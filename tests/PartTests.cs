@@ -1,5 +1,4 @@
 // J16, J18–J21, J23, J24: load tester, visualizations, answer voting, web view demos, scroll forwarding.
-using System.IO;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -12,16 +11,6 @@ public class PartTests
         Enumerable.Range(0, area.childCount).Average(i => (area.GetChild(i).localPosition - target(i)).magnitude);
 
     static Vector3[] Positions(Transform area) => Enumerable.Range(0, area.childCount).Select(i => area.GetChild(i).localPosition).ToArray();
-
-    static string Logged(System.Action run)
-    {
-        StringWriter log = new StringWriter();
-        TextWriter stderr = System.Console.Error;
-        System.Console.SetError(log);
-        try { run(); }
-        finally { System.Console.SetError(stderr); }
-        return log.ToString();
-    }
 
     [Fact]
     public void LoadTesterFloodsTheChat()
@@ -149,7 +138,7 @@ public class PartTests
     {
         Host.Reset();
         Vuplex.WebView.CanvasWebViewPrefab view = PartScenes.WebViewDemos();
-        string log = Logged(() =>
+        string log = Scene.Logged(written =>
         {
             MainScene.Run(0.2f);
             view.WebView.LoadUrl("https://example.org/page");

@@ -37,7 +37,18 @@ public static class Scene
     public static string[] ChatLines(this MainScene scene)
     {
         return scene.messageView.content.GetComponentsInChildren<ChatViewController>().Reverse()
-            .Select(c => System.Text.RegularExpressions.Regex.Replace(c.text.text, "<[^>]+>", "")).ToArray();
+            .Select(c => ScreenPrinter.Plain(c.text.text)).ToArray();
+    }
+
+    /// <summary>What the run writes to the Debug log (standard error); the run can read it as it goes.</summary>
+    public static string Logged(System.Action<System.IO.StringWriter> run)
+    {
+        System.IO.StringWriter log = new System.IO.StringWriter();
+        System.IO.TextWriter stderr = System.Console.Error;
+        System.Console.SetError(log);
+        try { run(log); }
+        finally { System.Console.SetError(stderr); }
+        return log.ToString();
     }
 
     /// <summary>Connects a remote client and logs its user in.</summary>

@@ -1,6 +1,5 @@
 // J10, J11, J17: the analysis service, the sentiment panel, answer associations and the simulation.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -54,18 +53,14 @@ public class SentimentTests
     {
         ApiInterface.ip = "http://127.0.0.1:" + FreePort();
         MainScene scene = Scene.Start("alice");
-        StringWriter log = new StringWriter();
-        TextWriter stderr = System.Console.Error;
-        System.Console.SetError(log);
-        try
+        string log = Scene.Logged(written =>
         {
             scene.Say("anchovies are bad");
             MainScene.Run(16f);
-            RunUntil(() => log.ToString().Contains("metadata: Error: Cannot connect to destination host"));
-        }
-        finally { System.Console.SetError(stderr); }
+            RunUntil(() => written.ToString().Contains("metadata: Error: Cannot connect to destination host"));
+        });
 
-        Assert.Contains("metadata: Error: Cannot connect to destination host", log.ToString());
+        Assert.Contains("metadata: Error: Cannot connect to destination host", log);
         scene.Say("still chatting");
         Assert.Contains("alice: still chatting", scene.ChatLines());
     }
