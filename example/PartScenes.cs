@@ -142,7 +142,7 @@ public static class PartScenes
     {
         GameObject g = Part("Answer Voting");
         LCAController lca = g.AddComponent<LCAController>();
-        lca.settings.leakRate = 0.01f;
+        lca.settings.leakRate = 0.6f;
         lca.settings.accumulateRate = 1;
         lca.settings.singleSelect = singleSelect;
         lca.settings.maxNumAnswers = maxNumAnswers;

@@ -44,7 +44,7 @@ public class ApiInterface : MonoBehaviour
 
         string uri = ip + "/metadata";
 
-        using (UnityWebRequest webRequest = UnityWebRequest.Post(uri, data))
+        using (UnityWebRequest webRequest = UnityWebRequest.Post(uri, json, "application/json"))
         {
             webRequest.SetRequestHeader("Content-Type", "application/json");
 

@@ -109,7 +109,7 @@ public class ConnectingBarController : MonoBehaviour
 			statusText.text = "Reconnecting...";
 		}
 		else if (timeToReconnect != null) {
-			statusText.text = "You've been disconnected!\nTrying to reconnect in " + Mathf.Ceil((1 - timeToReconnect.GetPercentComplete()) * secondsBetweenConnectionAttempts) + " seconds...";
+			statusText.text = "You've been disconnected!\nTrying to reconnect in " + Mathf.Ceil(timeToReconnect.GetTimeRemaining()) + " seconds...";
 		}
 
 	}

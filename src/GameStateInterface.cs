@@ -69,6 +69,7 @@ public class GameStateInterface : NetworkBehaviour
         instance = this;
         
         SetupSystemUser();
+        answerAssociations.Callback += OnAssociationsChanged;
         if (!isServer) { return; }
         Debug.Log("Start: starting server.");
         InitVariables();
@@ -88,8 +89,6 @@ public class GameStateInterface : NetworkBehaviour
         AddChatEntry(new ChatEntry("All chats sent in any room will appear here, so you can monitor all chat from this space.", systemUser, -1));
         
         AddChatEntry(new ChatEntry("For a list of moderator commands, visit: https://docs.example/moderator-commands", systemUser, -1));
-
-        answerAssociations.Callback += OnAssociationsChanged;
     }
 
     private void Update()
@@ -201,8 +200,9 @@ public class GameStateInterface : NetworkBehaviour
                     Debug.Log(i);
                     Debug.Log(asyncChats.Count);
                     Debug.Log(asyncChats[0]);
-                    if (asyncChats[0] != null) { AddChatEntry(asyncChats[0]); }
+                    ChatEntry next = asyncChats[0];
                     asyncChats.RemoveAt(0);
+                    if (next != null) { AddChatEntry(next); }
                 }
             }
             catch
@@ -220,7 +220,7 @@ public class GameStateInterface : NetworkBehaviour
         userLookup.Add(c.connectionId, new User());
         c.identity.GetComponent<Player>().RpcSetID(c.connectionId);
 
-        List<ChatEntry> last100Chat = GetLastChatEntries(chatLogHistory, MAX_MESSAGES_ON_CLIENT);
+        List<ChatEntry> last100Chat = GetLastChatEntries(chatLogHistory.Where(o => o.messageType == MessageClass.Public && o.room == userLookup[c.connectionId].room).ToList(), MAX_MESSAGES_ON_CLIENT);
         TargetAddChatList(NetworkServer.connections[c.connectionId], last100Chat);
 
     }
@@ -343,7 +343,7 @@ public class GameStateInterface : NetworkBehaviour
         User u = userLookup[id];
         u.room = room;
         userLookup[id] = u;
-        List<ChatEntry> roomChat = GetLastChatEntries(chatLogHistory, MAX_MESSAGES_ON_CLIENT, room);
+        List<ChatEntry> roomChat = GetLastChatEntries(chatLogHistory.Where(o => IsMessageForUser(o, u)).ToList(), MAX_MESSAGES_ON_CLIENT, room);
         TargetAddChatList(NetworkServer.connections[id], roomChat);
     }
     public void UpdateUserTyping(int id, bool isTyping)
@@ -711,7 +711,7 @@ public class GameStateInterface : NetworkBehaviour
         {
             if (room.id <= 0) { continue; }
             int receiverRoom = ((room.id + propagationIndex - 1) % rooms.Select(o => o.id).Max()) + 1;
-            jobs.Add(Task.Run(() => PropagateRoomSummary(room.id, receiverRoom)));
+            jobs.Add(PropagateRoomSummary(room.id, receiverRoom));
         }
         propagationIndex++;
 
@@ -749,7 +749,7 @@ public class GameStateInterface : NetworkBehaviour
     }
 
 
-    async void PropagateRoomSummary(int room, int receiverRoom)
+    async Task PropagateRoomSummary(int room, int receiverRoom)
     {
 
         try{

@@ -94,7 +94,8 @@ public class GroupVisualizer : MonoBehaviour
     public List<Message> messages = new List<Message>();
     public GroupVisualizerSettings settings;
     /// <summary>
-    /// Entry i holds the location index for agents[i]; AddAgent appends to both lists together.
+    /// Entry i holds the location index for agents[i]; AddAgent appends to both lists together, and
+    /// RemoveAgent and ClearAgents remove from both.
     /// </summary>
     public List<int> agentAnswers;
 
@@ -182,6 +183,7 @@ public class GroupVisualizer : MonoBehaviour
             Destroy(a.rb.gameObject);
         }
         agents.Clear();
+        agentAnswers.Clear();
     }
 
     void CreateAgents() {
@@ -201,6 +203,7 @@ public class GroupVisualizer : MonoBehaviour
         // First() throws if no agent has this uniqueID.
         Agent a = agents.Where(o=>o.user.uniqueID == u.uniqueID).First();
         Destroy(a.rb.gameObject);
+        agentAnswers.RemoveAt(agents.IndexOf(a));
         agents.Remove(a);
     }
 

@@ -109,7 +109,7 @@ public class HyperChatController : MonoBehaviour
             inputField.interactable = false;
             savedInputMessage = inputField.text;
             inputField.text = "Chat is enabled for Moderators only";
-        } else {
+        } else if (!inputField.interactable) {
             inputField.interactable = true;
             inputField.text = savedInputMessage;
         }

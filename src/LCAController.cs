@@ -85,18 +85,18 @@ public class LCAController : NetworkBehaviour
         List<LCAAnswer> temp = answerList.ToList();
         for (int i = 0; i < temp.Count; i++)
         {
-            answerList[i] = temp[i];
+            answerList[i] = new LCAAnswer(temp[i].answerText) { cumulativeSupport = temp[i].cumulativeSupport, incrementalSupport = temp[i].incrementalSupport };
         }
     }
 
     void UpdateTiles()
     {
-        foreach (AnswerTileController tile in answers.Where(o => !answerList.Contains(o.answer)).ToList())
+        foreach (AnswerTileController tile in answers.Where(o => !answerList.Any(a => a.answerText == o.answer.answerText)).ToList())
         {
             answers.Remove(tile);
             Destroy(tile.gameObject);
         }
-        foreach (LCAAnswer a in answerList.Where(o => answers.Find(t => t.answer == o) == null).ToList())
+        foreach (LCAAnswer a in answerList.Where(o => answers.Find(t => t.answer.answerText == o.answerText) == null).ToList())
         {
             AnswerTileController tile = Instantiate(answerTilePrefab, answerContainer);
             tile.Init(a, this);
@@ -104,6 +104,7 @@ public class LCAController : NetworkBehaviour
         }
         foreach (AnswerTileController tile in answers)
         {
+            tile.answer = answerList.First(a => a.answerText == tile.answer.answerText);
             tile.SetSupport(tile.answer.cumulativeSupport, tile.answer.incrementalSupport);
         }
     }
@@ -115,7 +116,7 @@ public class LCAController : NetworkBehaviour
         foreach (LCAAnswer a in answerList)
         {
             a.incrementalSupport = totalUsers == 0 ? 0 : (userSupport.Where(o => GameStateInterface.instance.userLookup.Keys.Contains(o.Key) && o.Value == a.answerText).Count()/(float)totalUsers);
-            a.cumulativeSupport = a.cumulativeSupport + (Time.deltaTime * a.incrementalSupport * settings.accumulateRate) - ((settings.leakRate * a.cumulativeSupport));
+            a.cumulativeSupport = a.cumulativeSupport + (Time.deltaTime * a.incrementalSupport * settings.accumulateRate) - ((Time.deltaTime * settings.leakRate * a.cumulativeSupport));
         }
     }
 

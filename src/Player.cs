@@ -320,6 +320,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdLogModCommand(string s, User u)
     {
+        if (!IsModerator()) { return; }
         // Add to a log the entry they made
         ChatEntry modCommandEntry = new ChatEntry(
             "Mod command received: `" + s + "`", 
@@ -329,6 +330,11 @@ public class Player : NetworkBehaviour
             "");
 
         GameStateInterface.instance.AddChatEntry(modCommandEntry);
+    }
+
+    bool IsModerator()
+    {
+        return GameStateInterface.instance.userLookup[connectionToClient.connectionId].userType == UserType.Moderator;
     }
 
     [Command]
@@ -346,12 +352,14 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdRoomReadout()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ListRoomViews();
     }
 
     [Command]
     void CmdGlobalReadout()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ListGlobalViews();
     }
 
@@ -373,6 +381,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdBreakout(string s)
     {
+        if (!IsModerator()) { return; }
         try
         {
             int roomNum = int.Parse(s.Split(' ')[1]);
@@ -393,6 +402,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdEndBreakout()
     {
+        if (!IsModerator()) { return; }
        
         GameStateInterface.instance.EndBreakout();
         GameStateInterface.instance.ListRooms();
@@ -418,6 +428,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdChatAll(string s)
     {
+        if (!IsModerator()) { return; }
         try
         {
             string messageToSend = s.Remove(0,9);
@@ -434,18 +445,21 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdChatMods()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ChatMods();
     }
     
     [Command]
     void CmdChatOpen()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ChatOpen();
     }
     
     [Command]
     void CmdSummarize(string s)
     {
+        if (!IsModerator()) { return; }
         try
         {
             int roomNum = int.Parse(s.Split(' ')[1]);
@@ -461,6 +475,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdSummarizeGlobal(string s)
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.SummarizeGlobal();
     }
     
@@ -468,36 +483,42 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdPropagate()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.Propagate();
     }
     
     [Command]
     void CmdNewRound()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.IncrementRound();
     }
     
     [Command]
     void CmdNewTopic()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.IncrementTopic();
     }
     
     [Command]
     void CmdNewSession()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ResetServer();
     }
     
     [Command]
     void CmdClearChat()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.ClearClientHistory();
     }
     
     [Command]
     void CmdMoveUser(string s)
     {
+        if (!IsModerator()) { return; }
         try
         {
             string[] sSplit = s.Split(' ');
@@ -515,6 +536,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdSetQuestion(string s)
     {
+        if (!IsModerator()) { return; }
         User u = GameStateInterface.instance.userLookup[connectionToClient.connectionId];
         
         string questionTitle = s.Substring(s.IndexOf(' ')).Trim();
@@ -537,6 +559,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdSetTimer(string s)
     {
+        if (!IsModerator()) { return; }
         try
         {
             int durationInMinutes = int.Parse(s.Split(' ')[1]);
@@ -552,6 +575,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdLoadIFrame(string s, IFrameMode mode)
     {
+        if (!IsModerator()) { return; }
         string link = s.Substring(s.IndexOf(' ')).Trim();
         
         GameStateInterface.instance.LoadIFrame(link, mode,"");
@@ -562,6 +586,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdCloseIFrame()
     {
+        if (!IsModerator()) { return; }
         GameStateInterface.instance.CloseIFrame();
         Debug.Log("Closed Iframe");
     }
@@ -569,6 +594,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdShowVis()
     { 
+        if (!IsModerator()) { return; }
         string link = "rooms";
         
         GameStateInterface.instance.LoadIFrame(link, IFrameMode.Narrow, GameStateInterface.instance.rooms.Count.ToString());
@@ -579,6 +605,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdDirectMessage(string s)
     {
+        if (!IsModerator()) { return; }
         User u = GameStateInterface.instance.userLookup[connectionToClient.connectionId];
         
         try

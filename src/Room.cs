@@ -71,9 +71,9 @@ public class Room
 
         // Sentiment Correction
         foreach (User u in sentimentTracker.Keys) {
-            // A user without an entry under a topic's key still adds to its divisor, counting as
-            // zero. Scores 0.8 and none average to 0.4.
-            foreach(string topic in sentimentSum.Keys.Where(o=>!sentimentTracker[u].sentiment.Keys.Contains(o))) {
+            // A user without an entry under a topic's key, after mapping, still adds to its divisor,
+            // counting as zero. Scores 0.8 and none average to 0.4.
+            foreach(string topic in sentimentSum.Keys.Where(o=>!sentimentTracker[u].sentiment.Keys.Any(t => (GameStateInterface.instance.answerAssociations.TryGetValue(t, out string merged) ? merged : t) == o))) {
                 sentimentCount[topic]++;
             }
         }

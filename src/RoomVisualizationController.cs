@@ -47,7 +47,7 @@ public class RoomVisualizationController : MonoBehaviour
             }
         }
 
-        if (Random.Range(0f, 1f) < propagateProb) {
+        if (roomObjects.Count > 0 && Random.Range(0f, 1f) < propagateProb) {
             // Both ends are drawn independently, so a message can start and end at the same room.
             PropagateMessage(roomObjects[Random.Range(0, roomObjects.Count)].r.id, roomObjects[Random.Range(0, roomObjects.Count)].r.id);
         }
@@ -55,11 +55,13 @@ public class RoomVisualizationController : MonoBehaviour
 
     public void PropagateMessage(int roomID1, int roomID2) {
         RoomController r1 = roomObjects.Find(o=>o.r.id == roomID1);
+        if (r1 == null) { return; }
         // Both endpoints are pulled back by propagateOffset along the room's direction from the
         // container origin.
         Vector2 startPos = (Vector2)(r1.transform.position - propagateOffset * r1.transform.localPosition.normalized);
 
         RoomController r2 = roomObjects.Find(o=>o.r.id == roomID2);
+        if (r2 == null) { return; }
         Vector2 endPos = (Vector2)(r2.transform.position - propagateOffset * r2.transform.localPosition.normalized);
 
         var m = Instantiate(messagePrefab, transform);

@@ -61,7 +61,7 @@ public class SentimentVisController : MonoBehaviour
             }
 
             //Redraw readout
-            var subs = GameStateInterface.instance.answerAssociations.Where((o) => { return o.Value == answer.answer; }).Select((o) => { return o.Key; }).ToList();
+            var subs = GameStateInterface.instance == null ? new List<string>() : GameStateInterface.instance.answerAssociations.Where((o) => { return o.Value == answer.answer; }).Select((o) => { return o.Key; }).ToList();
             quickSearchResult.Redraw(answer.sentiment, answer.scope, answer.netSupport, i + 1, subs);
 
             //Reorder readout accordingly

@@ -35,6 +35,7 @@ public class UserListController : MonoBehaviour
 
     public void SetUsernames(List<User> userList, User localUser)
     {
+        userList = userList.Where((o) => { return o.username != "" || o.userType == UserType.Moderator; }).ToList();
         usernames = userList.Select((o) => { return o.username + ((o.userType == UserType.Moderator) ? " (mod)" : ""); }).ToList();
         usernames.RemoveAll((o) => { return o == ""; });
         UpdateNumObjects();

@@ -32,6 +32,9 @@ public class ModTests
         Assert.Equal(new[] { 0, -1 }, Scene.State.rooms.Select(r => r.id));
         Assert.All(Scene.State.userLookup.Values.Where(u => u.userType != UserType.System), u => Assert.Equal(0, u.room));
         Assert.False(Scene.State.userLookup.ContainsKey(-1001));
+        Scene.State.AddChatEntryAsync(new ChatEntry("late from room 2", Scene.State.systemUser, 2));
+        MainScene.Run(0.3f);
+        Assert.Single(Scene.State.chatLogHistory, c => c.message == "late from room 2");
 
         scene.Say("/breakout x");
         Assert.Equal(new[] { 0, -1 }, Scene.State.rooms.Select(r => r.id));
@@ -132,6 +135,11 @@ public class ModTests
         Assert.StartsWith("Welcome to ", scene.questionBar.GetComponentInChildren<TMPro.TMP_Text>().text);
         Assert.Equal(new[] { 0, -1 }, Scene.State.rooms.Select(r => r.id));
         Assert.DoesNotContain(Scene.State.chatLogHistory, c => c.message.StartsWith("alice asked"));
+
+        scene.Say("/setquestion Kept question");
+        Scene.Remote("bob").HandleModCommand("/newsession");
+        MainScene.Run(0.3f);
+        Assert.Equal("Kept question", Scene.State.question.text);
     }
 
     [Fact]
@@ -197,5 +205,13 @@ public class ModTests
         scene.roomMap.propagateProb = 1;
         MainScene.Run(1.0f);
         Assert.Equal(10, scene.roomMap.GetComponentsInChildren<MessageAnimator>().Length);
+
+        string log = Scene.Logged(written =>
+        {
+            scene.Say("/endbreakout");
+            Scene.State.RpcLogPropagation(1, 2);
+        });
+        Assert.Empty(scene.roomMap.roomObjects);
+        Assert.DoesNotContain("Exception", log);
     }
 }

@@ -45,13 +45,20 @@ public class PartTests
         Assert.Equal(3, vis.messages.Count);
         Assert.Equal((Vector2)vis.settings.locations[1], vis.messages[0].endLoc);
 
-        User bob = new User("bob", Color.white, UserType.Standard);
+        User bob = new User("bob", Color.white, UserType.Standard), carol = new User("carol", Color.white, UserType.Standard);
         bob.AssignUniqueID();
+        carol.AssignUniqueID();
         Scene.State.RpcOnUserConnect(bob);
-        Assert.Equal(6, area.childCount);
+        Scene.State.RpcOnUserConnect(carol);
+        Assert.Equal(7, area.childCount);
+        int[] answersLeft = vis.agentAnswers.Where((a, i) => i != 5).ToArray();
         Scene.State.RpcOnUserDisconnect(bob);
         MainScene.Run(0.1f);
-        Assert.Equal(5, area.childCount);
+        Assert.Equal(6, area.childCount);
+        Assert.Equal(answersLeft, vis.agentAnswers);
+        vis.init = true;
+        MainScene.Run(0.1f);
+        Assert.Equal(5, vis.agentAnswers.Count);
 
         vis.TriggerInstructionAnimation(1);
         AnimationInstructionController steps = vis.GetComponentInChildren<AnimationInstructionController>();
@@ -125,6 +132,8 @@ public class PartTests
         MainScene.Run(1f);
         Assert.True(pizza.cumulativeSupportSlider.value > 0.5f);
         Assert.Equal(0f, pasta.answer.incrementalSupport);
+        MainScene.Run(10f, 0.05f);
+        Assert.InRange(pizza.answer.cumulativeSupport, 1.6f, lca.settings.accumulateRate / lca.settings.leakRate);
 
         pasta.deleteButton.enabled = true;
         pasta.deleteButton.OnPointerClick(null);

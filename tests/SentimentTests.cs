@@ -84,9 +84,11 @@ public class SentimentTests
     public void AssociationsPoolAnAnswerUnderAnotherAndAreRemovedByTheirTag()
     {
         MainScene scene = Scene.Start("alice");
+        Scene.Remote("bob");
         Scene.State.LogBatchUserSentiment(new Dictionary<string, Dictionary<string, float>>
         {
-            ["alice (mod)"] = new Dictionary<string, float> { ["pepperoni"] = 2f, ["salami"] = 1f },
+            ["alice (mod)"] = new Dictionary<string, float> { ["pepperoni"] = 2f },
+            ["bob"] = new Dictionary<string, float> { ["salami"] = 1f },
         }, 0);
         MainScene.Run(0.2f);
         AnswerSentimentReadoutController pepperoni = scene.sentimentPanel.readouts.First(r => r.answer == "pepperoni");

@@ -17,8 +17,12 @@ public class StartTests
         Assert.StartsWith("Welcome to ", Scene.State.question.text);
         Assert.StartsWith("System: Welcome to ", scene.ChatLines()[0]);
         Assert.Equal(0, scene.app.localPlayer.connectionID);
+        scene.Say("/rooms");
+        Scene.State.chatLog.Clear();
         Player bob = Scene.Remote("bob");
         Assert.Equal("bob", Scene.State.userLookup[1].username);
+        Assert.NotEmpty(Scene.State.chatLog);
+        Assert.All(Scene.State.chatLog, c => Assert.Equal(MessageClass.Public, c.messageType));
         NetworkServer.DisconnectRemoteClient(bob.connectionToClient);
         Assert.False(Scene.State.userLookup.ContainsKey(1));
     }

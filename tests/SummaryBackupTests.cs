@@ -10,6 +10,18 @@ using Xunit;
 
 public class SummaryBackupTests
 {
+    /// <summary>Records the thread that logs each propagation's start.</summary>
+    sealed class ThreadLog : StringWriter
+    {
+        public readonly System.Collections.Generic.List<int> propagationThreads = new System.Collections.Generic.List<int>();
+
+        public override void WriteLine(string value)
+        {
+            if (value.StartsWith("Propagating from")) { propagationThreads.Add(Environment.CurrentManagedThreadId); }
+            base.WriteLine(value);
+        }
+    }
+
     static MainScene BreakoutWithLines()
     {
         MainScene scene = Scene.Start("alice");
@@ -48,8 +60,17 @@ public class SummaryBackupTests
     public void PropagateSendsEachObserversBulletsToTheNextRoomAndFliesAMessage()
     {
         MainScene scene = BreakoutWithLines();
-        scene.Say("/propagate");
-        for (int i = 0; i < 100 && !Said("Observer 2", 1, "My observations"); i++) { Host.Frame(0.02f); Thread.Sleep(10); }
+        ThreadLog log = new ThreadLog();
+        TextWriter stderr = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            scene.Say("/propagate");
+            for (int i = 0; i < 100 && !Said("Observer 2", 1, "My observations"); i++) { Host.Frame(0.02f); Thread.Sleep(10); }
+        }
+        finally { Console.SetError(stderr); }
+
+        Assert.Equal(new[] { Environment.CurrentManagedThreadId, Environment.CurrentManagedThreadId }, log.propagationThreads);
 
         Assert.True(Said("Observer 1", 2, "My observations from group 1 are: \n-alice (mod): pepperoni is the best"));
         Assert.True(Said("Observer 2", 1, "My observations from group 2 are: \n-No discussion present."));

@@ -1,15 +1,11 @@
 // Stand-in for the analysis service the chat posts to (ApiInterface.ip + "/metadata"), written for this project.
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web;
 
 namespace AnalysisService
 {
@@ -93,10 +89,9 @@ namespace AnalysisService
             {
                 if (context.Request.HttpMethod == "POST" && context.Request.Url.AbsolutePath == "/metadata")
                 {
-                    // The body is form-encoded whatever Content-Type says.
-                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    NameValueCollection form = HttpUtility.ParseQueryString(body);
-                    byte[] json = JsonSerializer.SerializeToUtf8Bytes(Analyze(form["chat"], form["questionText"]));
+                    // The body is a JSON object of strings: chat, questionText and sessionID.
+                    Dictionary<string, string> request = JsonSerializer.Deserialize<Dictionary<string, string>>(context.Request.InputStream);
+                    byte[] json = JsonSerializer.SerializeToUtf8Bytes(Analyze(request.GetValueOrDefault("chat"), request.GetValueOrDefault("questionText")));
                     response.ContentType = "application/json";
                     response.ContentLength64 = json.Length;
                     response.OutputStream.Write(json, 0, json.Length);

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.Networking.UnityWebRequest: real HTTP through HttpClient. Post(uri, fields)
-// sends the fields form-encoded; SetRequestHeader sets the header; result, error and downloadHandler.text
-// are as Unity has them.
+// Stand-in for UnityEngine.Networking.UnityWebRequest: real HTTP through HttpClient. Post(uri, data,
+// contentType) sends the text with that content type; SetRequestHeader sets the header; result, error
+// and downloadHandler.text are as Unity has them.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -15,20 +15,20 @@ namespace UnityEngine.Networking
 
         static readonly HttpClient client = new HttpClient();
         readonly string uri;
-        readonly Dictionary<string, string> form;
+        readonly HttpContent content;
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
 
-        UnityWebRequest(string uri, Dictionary<string, string> form)
+        UnityWebRequest(string uri, HttpContent content)
         {
             this.uri = uri;
-            this.form = form;
+            this.content = content;
         }
 
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields) => new UnityWebRequest(uri, formFields);
+        public static UnityWebRequest Post(string uri, string postData, string contentType) => new UnityWebRequest(uri, new StringContent(postData, System.Text.Encoding.UTF8, MediaTypeHeaderValue.Parse(contentType)));
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
@@ -38,7 +38,7 @@ namespace UnityEngine.Networking
         {
             try
             {
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new FormUrlEncodedContent(form) };
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = content };
                 foreach (KeyValuePair<string, string> h in headers)
                 {
                     if (h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) { request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(h.Value); }
