@@ -40,10 +40,10 @@ public static class Scene
             .Select(c => ScreenPrinter.Plain(c.text.text)).ToArray();
     }
 
-    /// <summary>What the run writes to the Debug log (standard error); the run can read it as it goes.</summary>
-    public static string Logged(System.Action<System.IO.StringWriter> run)
+    /// <summary>What the run writes to the Debug log (standard error), into the given writer or a new one; the run can read it as it goes.</summary>
+    public static string Logged(System.Action<System.IO.StringWriter> run, System.IO.StringWriter log = null)
     {
-        System.IO.StringWriter log = new System.IO.StringWriter();
+        log ??= new System.IO.StringWriter();
         System.IO.TextWriter stderr = System.Console.Error;
         System.Console.SetError(log);
         try { run(log); }

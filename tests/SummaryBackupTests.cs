@@ -61,14 +61,11 @@ public class SummaryBackupTests
     {
         MainScene scene = BreakoutWithLines();
         ThreadLog log = new ThreadLog();
-        TextWriter stderr = Console.Error;
-        Console.SetError(log);
-        try
+        Scene.Logged(written =>
         {
             scene.Say("/propagate");
             for (int i = 0; i < 100 && !Said("Observer 2", 1, "My observations"); i++) { Host.Frame(0.02f); Thread.Sleep(10); }
-        }
-        finally { Console.SetError(stderr); }
+        }, log);
 
         Assert.Equal(new[] { Environment.CurrentManagedThreadId, Environment.CurrentManagedThreadId }, log.propagationThreads);
 
