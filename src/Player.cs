@@ -193,8 +193,8 @@ public class Player : NetworkBehaviour
         {
             // Handle multi: split into multiple commands separated by slash, do by iteration
             var words = s.Split('/').ToList();
-            var backslashed = words.Skip(2).ToList();
-            foreach (var word in backslashed)
+            var commands = words.Skip(2).ToList();
+            foreach (var word in commands)
             {
                 HandleModCommand("/" + word);
             }
@@ -368,9 +368,9 @@ public class Player : NetworkBehaviour
         ChatEntry chatEntry =
             new ChatEntry(
                 "STATS: "
-                + string.Format($"\n-FPS instant: {1.0f / Time.deltaTime:0.00}")
-                + string.Format($"\n-FPS smoothed: {1.0f / Time.smoothDeltaTime:0.00}")
-                + string.Format($"\n-PING: {NetworkTime.rtt * 1000:0.00}ms"),
+                + $"\n-FPS instant: {1.0f / Time.deltaTime:0.00}"
+                + $"\n-FPS smoothed: {1.0f / Time.smoothDeltaTime:0.00}"
+                + $"\n-PING: {NetworkTime.rtt * 1000:0.00}ms",
                 GameStateInterface.instance.systemUser,
                 HyperChatController.instance.localUser.room,
                 MessageClass.Public,"");
@@ -414,7 +414,7 @@ public class Player : NetworkBehaviour
     [Command]
     void CmdJoinRoom(int roomNum)
     {
-        Debug.Log(string.Format($"Attempting to join: {roomNum}"));
+        Debug.Log($"Attempting to join: {roomNum}");
         if (GameStateInterface.instance.rooms.Any(o => o.id == roomNum))
         {
             GameStateInterface.instance.UpdateUserRoom(connectionToClient.connectionId, roomNum);
@@ -463,7 +463,7 @@ public class Player : NetworkBehaviour
         try
         {
             int roomNum = int.Parse(s.Split(' ')[1]);
-            Debug.Log(string.Format($"Attempting to summarize: {roomNum}"));
+            Debug.Log($"Attempting to summarize: {roomNum}");
             GameStateInterface.instance.SummarizeRoom(roomNum);
         }
         catch
@@ -524,7 +524,7 @@ public class Player : NetworkBehaviour
             string[] sSplit = s.Split(' ');
             string username = sSplit[1];
             int roomNum = int.Parse(sSplit[2]);
-            Debug.Log(string.Format($"Attempting to send {username} to room {roomNum}"));
+            Debug.Log($"Attempting to send {username} to room {roomNum}");
             GameStateInterface.instance.MoveUser(username,roomNum);
         }
         catch
@@ -562,9 +562,9 @@ public class Player : NetworkBehaviour
         if (!IsModerator()) { return; }
         try
         {
-            int durationInMinutes = int.Parse(s.Split(' ')[1]);
-            Debug.Log(string.Format($"Attempting to set timer to {durationInMinutes} seconds"));
-            GameStateInterface.instance.SetTimer(durationInMinutes);
+            int durationInSeconds = int.Parse(s.Split(' ')[1]);
+            Debug.Log($"Attempting to set timer to {durationInSeconds} seconds");
+            GameStateInterface.instance.SetTimer(durationInSeconds);
         }
         catch
         {
@@ -610,12 +610,12 @@ public class Player : NetworkBehaviour
         
         try
         {
-            string recipientUsername = s.Substring(s.IndexOf(' ')).Trim();
-            string recipientSplit = recipientUsername.Substring(0,recipientUsername.IndexOf(' ')).Trim();
+            string arguments = s.Substring(s.IndexOf(' ')).Trim();
+            string recipientUsername = arguments.Substring(0,arguments.IndexOf(' ')).Trim();
             
-            string message = recipientUsername.Substring(recipientUsername.IndexOf(' ')).Trim();
+            string message = arguments.Substring(arguments.IndexOf(' ')).Trim();
             
-            GameStateInterface.instance.TrySendDirectMessage(u,recipientSplit, message );
+            GameStateInterface.instance.TrySendDirectMessage(u,recipientUsername, message );
         }
         catch
         {
