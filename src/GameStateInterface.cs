@@ -544,15 +544,15 @@ public class GameStateInterface : NetworkBehaviour
         
         if (numRooms < 1) { Debug.LogError("Num Rooms allocated is less than 1"); return;}
         if (rooms.Find(o => o.id > 0) != null) { Debug.Log("Exiting Breakout before creating a new breakout.");EndBreakout(); }
-        for (int num=1; num < numRooms + 1; num++)
+        for (int roomID=1; roomID < numRooms + 1; roomID++)
         {
-            if (rooms.Find(o => o.id == num) == null)
+            if (rooms.Find(o => o.id == roomID) == null)
             {
-                rooms.Add(new Room(num, $"ThinkTank {num}", RoomType.ThinkTank));
-                 AddChatEntry(new ChatEntry($"Welcome to ThinkTank {num}", systemUser, num));
-                User observer = new User($"Observer {num}", observerColor, UserType.System);
-                observer.room = num;
-                userLookup.Add(-1000 - num, observer);
+                rooms.Add(new Room(roomID, $"ThinkTank {roomID}", RoomType.ThinkTank));
+                 AddChatEntry(new ChatEntry($"Welcome to ThinkTank {roomID}", systemUser, roomID));
+                User observer = new User($"Observer {roomID}", observerColor, UserType.System);
+                observer.room = roomID;
+                userLookup.Add(-1000 - roomID, observer);
             }
         }
         Debug.Log($"New rooms: {rooms}");
@@ -851,9 +851,9 @@ public class GameStateInterface : NetworkBehaviour
         timer = new Timer(time);
     }
 
-    public void ServerSetQuestionTitle(string topic)
+    public void ServerSetQuestionTitle(string title)
     {
-        question =new Question(topic, Time.time);
+        question =new Question(title, Time.time);
         questionHistory.Add(question);
         IncrementTopic();
     }

@@ -22,7 +22,7 @@ public class Messager : MonoBehaviour
         Debug.Log($"UserLogin sent: {msg}");
     }
 
-    public void SendUserLogin(User u,ChatEntry c) {
+    public void SendChatEntry(User u,ChatEntry c) {
         var msg = new ChatEntryMessage {
             user = u,
             chatEntry = c

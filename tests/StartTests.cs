@@ -1,4 +1,4 @@
-// J1–J6, J22: server start, connect and reconnect, log in, chat, typing, player commands, network messages.
+// Server start, connect and reconnect, log in, chat, typing, player commands, network messages.
 using System.Collections.Generic;
 using System.Linq;
 using Mirror;
@@ -157,7 +157,7 @@ public class StartTests
         dana.AssignUniqueID();
 
         player.LoginUser(dana);
-        player.GetComponent<Messager>().SendUserLogin(dana, new ChatEntry("sent as a message", dana));
+        player.GetComponent<Messager>().SendChatEntry(dana, new ChatEntry("sent as a message", dana));
         scene.app.ready = true;
         MainScene.Run(0.3f);
 
