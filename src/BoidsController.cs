@@ -150,10 +150,10 @@ public class BoidsController : MonoBehaviour
         Vector2 v = (((Vector2)r.transform.localPosition) - c).normalized;
 
         // Find a vector perpendicular
-        float a_ = Mathf.Atan2(v.y, v.x) + Mathf.PI / 2;
+        float angle = Mathf.Atan2(v.y, v.x) + Mathf.PI / 2;
         // Shifts the target by centerBias at right angles to the target-to-agent direction, so
         // agents circle it; an agent to the right of the target aims above it.
-        c += new Vector2(Mathf.Cos(a_), Mathf.Sin(a_)) * settings.centerBias;
+        c += new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * settings.centerBias;
 
         return c;
     }

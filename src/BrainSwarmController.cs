@@ -21,8 +21,8 @@ public class BrainSwarmController : MonoBehaviour {
 		agentPrefab = settings.agentPrefab;
 		for (int i = 0; i < settings.numBrains; i++) {
 			GameObject g = Instantiate(agentPrefab, settings.spawnArea);
-			Vector3 matchPosition3 = new Vector3(UnityEngine.Random.Range(0, settings.spawnArea.rect.width) - settings.spawnArea.rect.width/2, UnityEngine.Random.Range(0, settings.spawnArea.rect.height) - settings.spawnArea.rect.height/2, 0);
-			g.transform.localPosition = matchPosition3;
+			Vector3 spawnPos = new Vector3(UnityEngine.Random.Range(0, settings.spawnArea.rect.width) - settings.spawnArea.rect.width/2, UnityEngine.Random.Range(0, settings.spawnArea.rect.height) - settings.spawnArea.rect.height/2, 0);
+			g.transform.localPosition = spawnPos;
 
 			g.GetComponent<Image>().color = 
 				new Color(UnityEngine.Random.Range(0f,1f), UnityEngine.Random.Range(0f, 1f), UnityEngine.Random.Range(0f, 1f));
@@ -48,15 +48,12 @@ public class BrainSwarmController : MonoBehaviour {
 	Vector3 GetAgentCenter(Rigidbody2D r) {
 		int agentNum = agents.FindIndex((Rigidbody2D o) => o == r);
 
-        Vector3 vect_ = settings.individualDist * new Vector2(Mathf.PerlinNoise(Time.time * settings.individualMovementRate, agentNum),
+        Vector3 offset = settings.individualDist * new Vector2(Mathf.PerlinNoise(Time.time * settings.individualMovementRate, agentNum),
 			Mathf.PerlinNoise(agentNum, Time.time * settings.individualMovementRate));
 		if (settings.breakout) {
-			Vector3 ret = settings.locations[agentAnswers[agentNum]] + vect_;
-            
-            return ret;
+			return settings.locations[agentAnswers[agentNum]] + offset;
 		}
-        Vector3 ret_ = center + vect_;
-        return ret_;
+        return center + offset;
     }
 
 	Vector2 CalcCenterForce(Rigidbody2D r) {

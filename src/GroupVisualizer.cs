@@ -74,10 +74,10 @@ public class Message {
     public Vector2 endLoc;
     public RectTransform t;
 
-    public Message(Vector2 s, Vector2 e, RectTransform t_) {
-        startLoc = s;
-        endLoc = e;
-        t = t_;
+    public Message(Vector2 startLoc, Vector2 endLoc, RectTransform t) {
+        this.startLoc = startLoc;
+        this.endLoc = endLoc;
+        this.t = t;
     }
 }
 
@@ -154,7 +154,7 @@ public class GroupVisualizer : MonoBehaviour
                 float t = Mathf.Clamp((settings.sendTime + settings.holdTime - messageTimer.GetTimeRemaining())/settings.sendTime, 0, 1);
                 // Smoothstep easing, so movement starts and stops with zero speed.
                 t = t * t * (3f - 2f * t);
-                msg.t.position = (Vector2)Vector2.Lerp(msg.startLoc, msg.endLoc, t) + (Vector2)settings.spawnArea.transform.position;
+                msg.t.position = Vector2.Lerp(msg.startLoc, msg.endLoc, t) + (Vector2)settings.spawnArea.transform.position;
                 // Messages grow to full size by the time eased progress reaches 0.25.
                 msg.t.localScale = settings.messageScale * new Vector3(1, 1, 1) * Mathf.Clamp(t * 4, 0, 1); 
             }
@@ -170,11 +170,11 @@ public class GroupVisualizer : MonoBehaviour
         messages.Clear();
 
         for (int i = 0; i < settings.locations.Count; i++) {
-            GameObject global = Instantiate(settings.messagePrefab, settings.spawnArea.transform);
-            global.transform.position = settings.locations[i];
+            GameObject messageObject = Instantiate(settings.messagePrefab, settings.spawnArea.transform);
+            messageObject.transform.position = settings.locations[i];
             // Each location sends to the next, and the last wraps to the first. A single location
             // sends to itself.
-            messages.Add(new Message(settings.locations[i], settings.locations[(i+1) % settings.locations.Count], global.GetComponent<RectTransform>()));
+            messages.Add(new Message(settings.locations[i], settings.locations[(i+1) % settings.locations.Count], messageObject.GetComponent<RectTransform>()));
         }
     }
 
