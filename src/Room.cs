@@ -53,8 +53,8 @@ public class Room
         foreach (User u in sentimentTracker.Keys) {
             foreach(string topic in sentimentTracker[u].sentiment.Keys) {
                 string mergedTopic;
-                if (((SyncIDictionary<string, string>)GameStateInterface.instance.answerAssociations).ContainsKey(topic)) {
-                    mergedTopic = ((SyncIDictionary<string, string>)GameStateInterface.instance.answerAssociations)[topic];
+                if (GameStateInterface.instance.answerAssociations.ContainsKey(topic)) {
+                    mergedTopic = GameStateInterface.instance.answerAssociations[topic];
                 }
                 else {
                     mergedTopic = topic;

@@ -80,11 +80,11 @@ public class RoomVisualizationController : MonoBehaviour
     }
 
 
-    public void Init(List<Room> l_r){
+    public void Init(List<Room> roomList){
         // Existing room objects are destroyed first, so repeated Init calls don't stack
         // duplicates.
         Reset();
-        MakeRooms(l_r);
+        MakeRooms(roomList);
     }
 
     public void Reset(){
@@ -104,20 +104,20 @@ public class RoomVisualizationController : MonoBehaviour
     /// globalRoomSize. The ModView room is pinned bottom-left for standard users only. Other types
     /// get no object.
     /// </summary>
-    void MakeRooms(List<Room> l_r) {
+    void MakeRooms(List<Room> roomList) {
         // Spawn Think Tanks
-        for (int i = 0; i < l_r.Where(o=>o.type == RoomType.ThinkTank).ToList().Count; i++) {
-            Room r = l_r.Where(o=>o.type == RoomType.ThinkTank).ToList()[i];
+        for (int i = 0; i < roomList.Where(o=>o.type == RoomType.ThinkTank).ToList().Count; i++) {
+            Room r = roomList.Where(o=>o.type == RoomType.ThinkTank).ToList()[i];
             // Rooms start at the top and step clockwise. With 4 think tanks the angles are 90°,
             // 0°, -90° and -180°: top, right, bottom, left.
-            float theta = -i * 2 * Mathf.PI / l_r.Where(o=>o.type == RoomType.ThinkTank).ToList().Count + Mathf.PI/2f;
+            float theta = -i * 2 * Mathf.PI / roomList.Where(o=>o.type == RoomType.ThinkTank).ToList().Count + Mathf.PI/2f;
             RoomController roomController = Instantiate(roomObjectPrefab, container).GetComponent<RoomController>();
             roomController.Init(r, hoverObject, hoverTitle, hoverMessage);
             roomController.transform.localPosition = new Vector2(Mathf.Cos(theta), Mathf.Sin(theta)) * layoutRadius;
             roomObjects.Add(roomController);
         }
 
-        foreach (Room r in l_r.Where(o=>o.type != RoomType.ThinkTank).ToList()) {
+        foreach (Room r in roomList.Where(o=>o.type != RoomType.ThinkTank).ToList()) {
             if (r.type == RoomType.Waiting) {
                 RoomController roomController = Instantiate(roomObjectPrefab, container).GetComponent<RoomController>();
                 roomController.Init(r, hoverObject, hoverTitle, hoverMessage);
@@ -139,6 +139,6 @@ public class RoomVisualizationController : MonoBehaviour
                 roomObjects.Add(roomController);
             }
         }
-        ((Transform)hoverObject).SetAsLastSibling();
+        hoverObject.SetAsLastSibling();
     }
 }

@@ -51,22 +51,22 @@ public class SentimentVisController : MonoBehaviour
         int i = 0;
         foreach (var answer in answerOptions)
         {
-            var quickSearchResult = readouts.Find((o) => { return o.answer == answer.answer; });
-            if (quickSearchResult == null)
+            var readout = readouts.Find((o) => { return o.answer == answer.answer; });
+            if (readout == null)
             {
                 //Add readout if it doesn't exist
-                quickSearchResult = Instantiate(readoutPrefab, content).GetComponent<AnswerSentimentReadoutController>();
-                readouts.Add(quickSearchResult);
-                quickSearchResult.Init(answer.answer);
+                readout = Instantiate(readoutPrefab, content).GetComponent<AnswerSentimentReadoutController>();
+                readouts.Add(readout);
+                readout.Init(answer.answer);
             }
 
             //Redraw readout
-            var subs = GameStateInterface.instance == null ? new List<string>() : GameStateInterface.instance.answerAssociations.Where((o) => { return o.Value == answer.answer; }).Select((o) => { return o.Key; }).ToList();
-            quickSearchResult.Redraw(answer.sentiment, answer.scope, answer.netSupport, i + 1, subs);
+            var associations = GameStateInterface.instance == null ? new List<string>() : GameStateInterface.instance.answerAssociations.Where((o) => { return o.Value == answer.answer; }).Select((o) => { return o.Key; }).ToList();
+            readout.Redraw(answer.sentiment, answer.scope, answer.netSupport, i + 1, associations);
 
             //Reorder readout accordingly
-            quickSearchResult.transform.SetSiblingIndex(i);
-            LayoutRebuilder.MarkLayoutForRebuild(quickSearchResult.transform as RectTransform);
+            readout.transform.SetSiblingIndex(i);
+            LayoutRebuilder.MarkLayoutForRebuild(readout.transform as RectTransform);
 
             i++;
         }
@@ -115,13 +115,13 @@ public class AnswerSentiment
     public void RecalculateMetrics(int totalRooms)
     {
         //Support Scope
-        scope = ((float)roomSentiments.Count) / ((float)totalRooms);
+        scope = (float)roomSentiments.Count / totalRooms;
 
         //Support Sentiment
         sentiment = 0f;
         foreach (int r in roomSentiments.Keys)
         {
-            sentiment += roomSentiments[r] / ((float)roomSentiments.Count);
+            sentiment += roomSentiments[r] / roomSentiments.Count;
         }
 
         //Net sentiment

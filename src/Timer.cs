@@ -5,10 +5,10 @@ public class Timer
 	float startTime;
 	float numSeconds;
 
-	public Timer(float _seconds)
+	public Timer(float seconds)
 	{
 		startTime = Time.time;
-		numSeconds = _seconds;
+		numSeconds = seconds;
 	}
 
 	public float GetTimeElapsed()
