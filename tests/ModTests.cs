@@ -1,4 +1,4 @@
-// J7–J9, J14, J15: moderator commands, room map, side panel and question bar.
+// Moderator commands, room map, side panel and question bar.
 using System.Linq;
 using UnityEngine;
 using Vuplex.WebView;

@@ -1,4 +1,4 @@
-// J16, J18–J21, J23, J24: load tester, visualizations, answer voting, web view demos, scroll forwarding.
+// Load tester, visualizations, answer voting, web view demos, scroll forwarding.
 using System.Linq;
 using Mirror;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// J10, J11, J17: the analysis service, the sentiment panel, answer associations and the simulation.
+// The analysis service, the sentiment panel, answer associations and the simulation.
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

@@ -1,4 +1,4 @@
-// J12, J13: summaries through the chat-completion stand-in, and the session backup to the database file.
+// Summaries through the chat-completion stand-in, and the session backup to the database file.
 using System;
 using System.IO;
 using System.Linq;
