@@ -52,13 +52,7 @@ public class Room
         // Sum sentiment
         foreach (User u in sentimentTracker.Keys) {
             foreach(string topic in sentimentTracker[u].sentiment.Keys) {
-                string mergedTopic;
-                if (GameStateInterface.instance.answerAssociations.ContainsKey(topic)) {
-                    mergedTopic = GameStateInterface.instance.answerAssociations[topic];
-                }
-                else {
-                    mergedTopic = topic;
-                }
+                string mergedTopic = MergedTopic(topic);
                 
                 if (!sentimentSum.Keys.Contains(mergedTopic)) {
                     sentimentSum[mergedTopic] = 0;
@@ -73,7 +67,7 @@ public class Room
         foreach (User u in sentimentTracker.Keys) {
             // A user without an entry under a topic's key, after mapping, still adds to its divisor,
             // counting as zero. Scores 0.8 and none average to 0.4.
-            foreach(string topic in sentimentSum.Keys.Where(o=>!sentimentTracker[u].sentiment.Keys.Any(t => (GameStateInterface.instance.answerAssociations.TryGetValue(t, out string merged) ? merged : t) == o))) {
+            foreach(string topic in sentimentSum.Keys.Where(o=>!sentimentTracker[u].sentiment.Keys.Any(t => MergedTopic(t) == o))) {
                 sentimentCount[topic]++;
             }
         }
@@ -86,6 +80,13 @@ public class Room
         // The dictionary is replaced, not edited, so references returned earlier by RoomSentiment
         // keep the old values.
         roomSentiment = sentimentSum;
+    }
+
+    /// <summary>
+    /// The key a topic is pooled under: its main answer in answerAssociations, else itself.
+    /// </summary>
+    static string MergedTopic(string topic) {
+        return GameStateInterface.instance.answerAssociations.TryGetValue(topic, out string merged) ? merged : topic;
     }
 
     public Timer Timer() {

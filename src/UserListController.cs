@@ -37,7 +37,6 @@ public class UserListController : MonoBehaviour
     {
         userList = userList.Where((o) => { return o.username != "" || o.userType == UserType.Moderator; }).ToList();
         usernames = userList.Select((o) => { return o.username + ((o.userType == UserType.Moderator) ? " (mod)" : ""); }).ToList();
-        usernames.RemoveAll((o) => { return o == ""; });
         UpdateNumObjects();
 
         userCounter.text = $"MEMBERS ({usernames.Count})";
